@@ -12,22 +12,21 @@ namespace TailCsharp
         static void Main(string[] args)
         {
             string File = "";
-            DateTime date;
+            DateTime date = DateTime.Today;
             string fecha;
             long LastFilePointer;
 
-            if (args.Length == 0)
-            {
-                date = DateTime.Today;
-                fecha = date.ToString("yyyyMMdd");
-                // The default name comes from today's date in yyyyMMdd form, such as
-                // wipfw20110315.log.
-                File = @"c:\Windows\security\logs\wipfw" + fecha + ".log";
-            }
-            if (args.Length != 0) { File = args[0]; }
-
             while (true)
             {
+                if (args.Length == 0)
+                {
+                    date = DateTime.Today;
+                    fecha = date.ToString("yyyyMMdd");
+                    // The default name comes from today's date in yyyyMMdd form, such as
+                    // wipfw20110315.log.
+                    File = @"c:\Windows\security\logs\wipfw" + fecha + ".log";
+                }
+                if (args.Length != 0) { File = args[0]; }
                 try
                 {
                     // Sharing read and write lets the firewall keep appending to the log while it
@@ -46,6 +45,8 @@ namespace TailCsharp
                         while (true)
                         {
                             Thread.Sleep(100);
+                            // Once the old day's log is read out, the new day's default log is opened.
+                            if (reader.BaseStream.Length == LastFilePointer && args.Length == 0 && DateTime.Today != date) { break; }
                             // Polls every 100 ms and skips when the length has not changed.
                             if (reader.BaseStream.Length == LastFilePointer) { continue; }
                             reader.BaseStream.Seek(LastFilePointer, SeekOrigin.Begin);

@@ -17,12 +17,12 @@ namespace TailCsharp.Tests
         readonly Process process = new Process();
         readonly StringBuilder output = new StringBuilder();
 
-        public Run(string dir, string args)
+        public Run(string dir, string args, string before = "")
         {
             var info = process.StartInfo;
             info.FileName = "script";
             info.ArgumentList.Add("-qfec");
-            info.ArgumentList.Add($"mono \"{Exe}\" {args}");
+            info.ArgumentList.Add($"{before}mono \"{Exe}\" {args}");
             info.ArgumentList.Add("/dev/null");
             info.WorkingDirectory = dir;
             info.Environment["TERM"] = "xterm";
@@ -91,10 +91,22 @@ namespace TailCsharp.Tests
             var dir = NewDir();
             var name = @"c:\Windows\security\logs\wipfw" + DateTime.Today.ToString("yyyyMMdd") + ".log";
             File.WriteAllText(Path.Combine(dir, name), "");
-            using var run = new Run(dir, "");
-            run.WaitFor("Monitorizando " + name);
-            run.Append(name, Line + "\n");
-            run.WaitFor(Shown);
+            using (var run = new Run(dir, ""))
+            {
+                run.WaitFor("Monitorizando " + name);
+                run.Append(name, Line + "\n");
+                run.WaitFor(Shown);
+            }
+            // Started just before midnight, it goes on with the next day's log.
+            name = @"c:\Windows\security\logs\wipfw20260102.log";
+            File.WriteAllText(Path.Combine(dir, @"c:\Windows\security\logs\wipfw20260101.log"), "");
+            File.WriteAllText(Path.Combine(dir, name), "");
+            using (var run = new Run(dir, "", "faketime -f '@2026-01-01 23:59:55' "))
+            {
+                run.WaitFor("Monitorizando " + name);
+                run.Append(name, Line + "\n");
+                run.WaitFor(Shown);
+            }
         }
 
         [Fact]
