@@ -38,13 +38,18 @@ namespace TailCsharp
                         LastFilePointer = reader.BaseStream.Length;
 
                         Console.Title = "Tail con C# - Monitorizando " + File + " - By Autor Ejemplo - 2.011 - http://tail-autor.example";
-                        Console.SetWindowSize(140, 30);
+                        // The window size is only wished for: a smaller screen or redirected output keeps its own.
+                        try { Console.SetWindowSize(140, 30); }
+                        catch (ArgumentOutOfRangeException) { }
+                        catch (IOException) { }
                         Console.BackgroundColor = ConsoleColor.Blue;
                         Console.ForegroundColor = ConsoleColor.White;
 
                         while (true)
                         {
                             Thread.Sleep(100);
+                            // A log that got shorter was truncated or replaced, so it is read again from its start.
+                            if (reader.BaseStream.Length < LastFilePointer) { LastFilePointer = 0; }
                             // Once the old day's log is read out, the new day's default log is opened.
                             if (reader.BaseStream.Length == LastFilePointer && args.Length == 0 && DateTime.Today != date) { break; }
                             // Polls every 100 ms and skips when the length has not changed.
@@ -95,8 +100,8 @@ namespace TailCsharp
                 {
                     Console.WriteLine(ex.ToString());
                     Console.Write("No hay eventos. Puede que no exista el fichero " + File + "\n ¿Deseas reabrir el fichero? Y/N:");
-                    // Only Y or y reopens the file; any other answer ends the program.
-                    if (Console.ReadLine().ToUpper() == "Y") { continue; }
+                    // Only Y or y reopens the file; any other answer, or none, ends the program.
+                    if (Console.ReadLine()?.ToUpper() == "Y") { continue; }
                     break;
                 }
             }
